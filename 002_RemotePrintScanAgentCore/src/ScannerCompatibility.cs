@@ -247,16 +247,16 @@ public static partial class ScannerCompatibility
             : candidates[0].Device;
     }
 
-    [GeneratedRegex(
+    private static readonly Regex GenericScannerWordsPattern = new(
         @"\b(wia|twain|scanner|scan|series|device|usb|network)\b",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex GenericScannerWords();
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static Regex GenericScannerWords() => GenericScannerWordsPattern;
 
-    [GeneratedRegex(@"[^\p{L}\p{N}]+", RegexOptions.CultureInvariant)]
-    private static partial Regex NonAlphaNumeric();
+    private static readonly Regex NonAlphaNumericPattern = new(@"[^\p{L}\p{N}]+", RegexOptions.CultureInvariant);
+    private static Regex NonAlphaNumeric() => NonAlphaNumericPattern;
 
-    [GeneratedRegex(@"\s+", RegexOptions.CultureInvariant)]
-    private static partial Regex MultipleSpaces();
+    private static readonly Regex MultipleSpacesPattern = new(@"\s+", RegexOptions.CultureInvariant);
+    private static Regex MultipleSpaces() => MultipleSpacesPattern;
 
     /// <summary>
     /// The capabilities format is tried first, then a bare identity envelope; either failing to
