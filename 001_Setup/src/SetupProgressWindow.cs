@@ -281,7 +281,8 @@ internal sealed class SetupProgressWindow : IDisposable
                 Size = new Size(562, 98),
                 FlowDirection = FlowDirection.TopDown,
                 WrapContents = false,
-                AutoScroll = equipment.Count > 2,
+                // Two rows fill the list; the hint below them takes the place of a third.
+                AutoScroll = equipment.Count > (connected ? 2 : 1),
                 BackColor = Color.White
             };
 
@@ -321,6 +322,9 @@ internal sealed class SetupProgressWindow : IDisposable
             closeButton.Size = new Size(262, 48);
             closeButton.Visible = true;
             contentPanel.Controls.AddRange(new Control[] { computerLabel, foundLabel, equipmentList });
+            // Mono shows the scroll bar of a list added to a window already on screen only after
+            // a layout pass.
+            equipmentList.PerformLayout();
         });
     }
 
