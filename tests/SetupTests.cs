@@ -28,14 +28,19 @@ public class SetupTests
         for (var waited = 0; waited < 300; waited++, Thread.Sleep(100))
         {
             var form = Application.OpenForms.Cast<Form>().FirstOrDefault();
-            var button = form?.Controls.Cast<Control>().SelectMany(All).OfType<Button>().Single();
-            if (form == null || !(bool)form.Invoke(new Func<bool>(() => button!.Visible))) continue;
-            var result = ((List<string>, bool))form.Invoke(new Func<(List<string>, bool)>(() => (
-                form.Controls.Cast<Control>().SelectMany(All).Select(control => control.Text).ToList(),
-                form.Controls.Cast<Control>().SelectMany(All).OfType<FlowLayoutPanel>().Any(list => list.AutoScroll))));
-            form.Invoke(new Action(button!.PerformClick));
+            var seen = (Tuple<List<string>, bool>?)form?.Invoke(new Func<Tuple<List<string>, bool>?>(() =>
+            {
+                var controls = All(form).ToList();
+                var button = controls.OfType<Button>().Single();
+                if (!button.Visible) return null;
+                var texts = controls.Select(control => control.Text).ToList();
+                var listScrolls = controls.OfType<FlowLayoutPanel>().Any(list => list.AutoScroll);
+                button.PerformClick();
+                return Tuple.Create(texts, listScrolls);
+            }));
+            if (seen == null) continue;
             Assert.True(main.Join(TimeSpan.FromSeconds(10)));
-            return result;
+            return (seen.Item1, seen.Item2);
         }
         throw new TimeoutException("the setup window showed no close button");
     }

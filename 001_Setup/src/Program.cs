@@ -21,27 +21,27 @@ internal static class Program
         if (updateMode)
         {
             window.SetVersion(args[1]);
-            Report(window, "Запуск установщика...");
+            Show(window.Report, "Запуск установщика...");
             if (!File.Exists(args[2]))
             {
-                Finish(window.Fail, "Файл установщика не найден: " + args[2]);
+                Show(window.Fail, "Файл установщика не найден: " + args[2]);
             }
             else
             {
                 try
                 {
                     Process.Start(new ProcessStartInfo(args[2]) { UseShellExecute = false })?.Dispose();
-                    Finish(window.Complete, "Установщик запущен. Окно можно закрыть.");
+                    Show(window.Complete, "Установщик запущен. Окно можно закрыть.");
                 }
                 catch (Win32Exception ex)
                 {
-                    Finish(window.Fail, "Не удалось запустить установщик " + args[2] + ": " + ex.Message);
+                    Show(window.Fail, "Не удалось запустить установщик " + args[2] + ": " + ex.Message);
                 }
             }
         }
         else
         {
-            Report(window, "Поиск принтеров и сканеров...");
+            Show(window.Report, "Поиск принтеров и сканеров...");
             var config = AgentConfig.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "agentsettings.json"));
             var discovery = new WindowsDeviceDiscovery(config);
             var equipment = SummarizeEquipment(discovery.ListPrinters(), discovery.ListScanners());
@@ -51,13 +51,10 @@ internal static class Program
         window.WaitForClose();
     }
 
-    private static void Report(SetupProgressWindow window, string message)
-    {
-        window.Report(message);
-        SetupConsole.WriteLine(message);
-    }
-
-    private static void Finish(Action<string> show, string message)
+    /// <summary>
+    /// Every status the window shows also goes to the console.
+    /// </summary>
+    private static void Show(Action<string> show, string message)
     {
         show(message);
         SetupConsole.WriteLine(message);
