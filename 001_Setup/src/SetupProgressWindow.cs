@@ -211,7 +211,9 @@ internal sealed class SetupProgressWindow : IDisposable
 
         content.Controls.AddRange(new Control[] { title, status, progress, button });
         window.Controls.AddRange(new Control[] { content, header });
-        ready.Set();
+        // Ready once the window is shown and its loop runs: from then on Invoke marshals every
+        // update to this thread.
+        window.Shown += (_, _) => ready.Set();
         Application.Run(window);
         // Application.Run returns only after the window closes. That releases WaitForClose.
         closed.Set();
