@@ -63,6 +63,7 @@ internal sealed class SetupProgressWindow : IDisposable
     private Button? closeButton;
     private Panel? contentPanel;
     private string? completionUrl;
+    private volatile bool disposing;
     private readonly ManualResetEventSlim ready = new(false);
     private readonly ManualResetEventSlim closed = new(false);
 
@@ -199,11 +200,11 @@ internal sealed class SetupProgressWindow : IDisposable
             window.Close();
         };
         // The window cannot be closed while the button is hidden, which is the case during the
-        // whole setup run.
+        // whole setup run, unless Dispose closes it.
         window.FormClosing += (_, eventArgs) =>
         {
             var currentButton = closeButton;
-            if (currentButton != null && !currentButton.Visible)
+            if (!disposing && currentButton != null && !currentButton.Visible)
             {
                 eventArgs.Cancel = true;
             }
@@ -415,7 +416,8 @@ internal sealed class SetupProgressWindow : IDisposable
         var window = form;
         if (window != null && !window.IsDisposed)
         {
-            // Close goes through FormClosing, so it takes effect only once the button is visible.
+            // FormClosing lets this close through even while the button is hidden.
+            disposing = true;
             try { window.BeginInvoke(new Action(window.Close)); }
             catch (InvalidOperationException) { }
         }
