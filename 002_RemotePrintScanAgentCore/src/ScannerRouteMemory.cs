@@ -25,9 +25,11 @@ public sealed class ScannerRouteMemory
     {
         var key = GetScannerKey(scanner);
         if (!wiaSuppressedUntilByScanner.TryGetValue(key, out var until)) return false;
-        // An expired entry is removed on read, so suppression ends without a separate timer.
+        // An expired entry is removed on read, so suppression ends without a separate timer. Only
+        // the expiry read here is removed, never a newer one set meanwhile by SuppressWia.
         if (until > timeProvider.GetUtcNow()) return true;
-        wiaSuppressedUntilByScanner.TryRemove(key, out _);
+        ((ICollection<KeyValuePair<string, DateTimeOffset>>)wiaSuppressedUntilByScanner)
+            .Remove(new KeyValuePair<string, DateTimeOffset>(key, until));
         return false;
     }
 
