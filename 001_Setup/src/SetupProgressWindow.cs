@@ -33,7 +33,7 @@ internal static class NativeClipboard
         // pause give it about one second before returning null.
         for (var attempt = 0; attempt < 10; attempt++)
         {
-            if (!OpenClipboard(IntPtr.Zero)) { System.Threading.Thread.Sleep(100); continue; }
+            if (!OpenClipboard(IntPtr.Zero)) { Thread.Sleep(100); continue; }
             try
             {
                 // Null means the clipboard holds no Unicode text.
@@ -54,7 +54,7 @@ internal static class NativeClipboard
 
 internal sealed class SetupProgressWindow : IDisposable
 {
-    private readonly System.Threading.Thread thread;
+    private readonly Thread thread;
     private readonly bool updateMode;
     private Form? form;
     private Label? titleLabel;
@@ -74,7 +74,7 @@ internal sealed class SetupProgressWindow : IDisposable
     private SetupProgressWindow(bool updateMode)
     {
         this.updateMode = updateMode;
-        thread = new System.Threading.Thread(Run) { IsBackground = true, Name = "RemotePrintScan setup window" };
+        thread = new Thread(Run) { IsBackground = true, Name = "RemotePrintScan setup window" };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         // The wait is capped at five seconds. If the window is not ready by then, Invoke drops any

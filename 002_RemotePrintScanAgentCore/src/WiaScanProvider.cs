@@ -22,7 +22,7 @@ public sealed class WiaScanProvider : IScanProvider
     {
         var completion = new TaskCompletionSource<string>(
             TaskCreationOptions.RunContinuationsAsynchronously);
-        var thread = new System.Threading.Thread(() =>
+        var thread = new Thread(() =>
         {
             try { completion.TrySetResult(Scan(job, device, outputPath, transferStarted)); }
             catch (Exception ex) { completion.TrySetException(ex); }
@@ -30,7 +30,7 @@ public sealed class WiaScanProvider : IScanProvider
         { IsBackground = true, Name = "RemotePrintScan WIA" };
         // WIA is a COM automation library that expects a single-threaded apartment, so the scan
         // runs on its own STA thread instead of a thread-pool thread.
-        thread.SetApartmentState(System.Threading.ApartmentState.STA);
+        thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
 
         // On timeout or cancellation only the wait ends; the STA thread keeps running, and being a
