@@ -175,7 +175,7 @@ public sealed class WiaScanProvider : IScanProvider
         var property = FindWiaProperty(properties, propertyId)
             ?? throw new AgentException("SCAN_FAILED", $"WIA не сообщает максимальную область {propertyId}");
         // SubTypeMax is the upper bound of the property's allowed range.
-        return (int)Convert.ToInt32(((dynamic)property).SubTypeMax);
+        return Convert.ToInt32(((dynamic)property).SubTypeMax);
     }
 
     private static void TrySetWiaProperty(object properties, int propertyId, int value)

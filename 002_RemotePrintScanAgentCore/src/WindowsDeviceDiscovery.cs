@@ -82,7 +82,6 @@ public sealed class WindowsDeviceDiscovery : IDeviceDiscovery
         // Each non-empty trimmed output line is one profile, prefixed "naps2:" so its id cannot
         // collide with a WIA device id; a nonzero exit code yields an empty list even when output
         // was read.
-        var profiles = process.ExitCode == 0 ? output.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).Select(x => { var id = "naps2:" + x; var identity = WindowsDeviceIdentity.Resolve("naps2", id, null, null); return new LocalDevice(id, x, "scanner", "naps2", false, true, null, null, JsonSerializer.Serialize(new { readiness = "Scan Ready NAPS2", identity })); }).ToList() : new List<LocalDevice>();
-        return profiles;
+        return process.ExitCode == 0 ? output.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).Select(x => { var id = "naps2:" + x; var identity = WindowsDeviceIdentity.Resolve("naps2", id, null, null); return new LocalDevice(id, x, "scanner", "naps2", false, true, null, null, JsonSerializer.Serialize(new { readiness = "Scan Ready NAPS2", identity })); }).ToList() : new List<LocalDevice>();
     }
 }
