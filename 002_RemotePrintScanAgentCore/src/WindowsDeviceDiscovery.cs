@@ -60,7 +60,7 @@ public sealed class WindowsDeviceDiscovery : IDeviceDiscovery
             dynamic? manager = Activator.CreateInstance(Type.GetTypeFromProgID("WIA.DeviceManager")!);
             // Only WIA devices of type 1 are kept; the WIA device id serves as both id and
             // identity key, while the Name property becomes the display name.
-            foreach (var info in manager!.DeviceInfos) { if ((int)info.Type == 1) { var id = (string)info.DeviceID; var natural = (string)info.Properties["Name"].Value; var identity = WindowsDeviceIdentity.Resolve("wia", id, id, null); list.Add(new LocalDevice(id, natural, "scanner", "wia", false, true, null, null, JsonSerializer.Serialize(new { readiness = "Scan Ready WIA", identity }))); } }
+            foreach (var info in manager!.DeviceInfos) { if ((int)info.Type == 1) { var id = (string)info.DeviceID; var name = (string)info.Properties["Name"].Value; var identity = WindowsDeviceIdentity.Resolve("wia", id, id, null); list.Add(new LocalDevice(id, name, "scanner", "wia", false, true, null, null, JsonSerializer.Serialize(new { readiness = "Scan Ready WIA", identity }))); } }
             // Releasing the COM manager is skipped when enumeration throws, because the catch
             // swallows every exception and scanning continues with NAPS2.
             System.Runtime.InteropServices.Marshal.FinalReleaseComObject(manager);
@@ -82,6 +82,6 @@ public sealed class WindowsDeviceDiscovery : IDeviceDiscovery
         // Each non-empty trimmed output line is one profile, prefixed "naps2:" so its id cannot
         // collide with a WIA device id; a nonzero exit code yields an empty list even when output
         // was read.
-        return process.ExitCode == 0 ? output.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).Select(x => { var id = "naps2:" + x; var identity = WindowsDeviceIdentity.Resolve("naps2", id, null, null); return new LocalDevice(id, x, "scanner", "naps2", false, true, null, null, JsonSerializer.Serialize(new { readiness = "Scan Ready NAPS2", identity })); }).ToList() : new List<LocalDevice>();
+        return process.ExitCode == 0 ? output.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).Select(profile => { var id = "naps2:" + profile; var identity = WindowsDeviceIdentity.Resolve("naps2", id, null, null); return new LocalDevice(id, profile, "scanner", "naps2", false, true, null, null, JsonSerializer.Serialize(new { readiness = "Scan Ready NAPS2", identity })); }).ToList() : new List<LocalDevice>();
     }
 }
